@@ -103,7 +103,7 @@ namespace Shared.RSACrypto
                                 }
                                 else if (bEncrypt && !string.IsNullOrWhiteSpace(XMLPublicKey)) { sXMLKey = XMLPublicKey; }
                                 else if (!bEncrypt && !string.IsNullOrWhiteSpace(XMLPrivateKey)) { sXMLKey = XMLPrivateKey; }
-                                else { sMessage = "RSACrypto: No RSAKey defined."; }
+                                else { sMessage = "RSACrypto: No RSAKey defined."; return false; }
 
                                 //set key
                                 RSA.FromXmlString(sXMLKey);

@@ -97,5 +97,15 @@ namespace Shared.RSACrypto.Tests
             Assert.True(rsaCrypto.PublicEncryptFile(InFolder("source.txt"), InFolder("encrypted.bin"), ref sMessage, InFolder("public.xml")), sMessage);
             Assert.False(rsaCrypto.PrivateDecryptFile(InFolder("encrypted.bin"), InFolder("decrypted.txt"), ref sMessage, InFolder("public.xml")));
         }
+
+        [Fact]
+        public void PublicEncryptFile_WithNoKey_ReportsNoRSAKeyDefined()
+        {
+            RSACrypto rsaCrypto = GenerateKeysAndSource();
+            string sMessage = "";
+
+            Assert.False(rsaCrypto.PublicEncryptFile(InFolder("source.txt"), InFolder("encrypted.bin"), ref sMessage));
+            Assert.Equal("RSACrypto: No RSAKey defined.", sMessage);
+        }
     }
 }
