@@ -101,7 +101,8 @@ namespace Shared.RSACrypto.Tests
         [Fact]
         public void PublicEncryptFile_WithNoKey_ReportsNoRSAKeyDefined()
         {
-            RSACrypto rsaCrypto = GenerateKeysAndSource();
+            RSACrypto rsaCrypto = new RSACrypto();
+            File.WriteAllBytes(InFolder("source.txt"), sourceBytes);
             string sMessage = "";
 
             Assert.False(rsaCrypto.PublicEncryptFile(InFolder("source.txt"), InFolder("encrypted.bin"), ref sMessage));
