@@ -110,9 +110,23 @@ namespace Shared.RSACrypto
                                 //read sourcefile data
                                 byte[] bytes = ReadFile(sSourceFilePath);
 
-                                //RSA to work
-                                if (bEncrypt) { bytes = RSA.Encrypt(bytes, false); }
-                                else { bytes = RSA.Decrypt(bytes, false); }
+                                //RSA to work, block by block: a PKCS#1 v1.5 block holds at most key size / 8 - 11
+                                //bytes of data and key size / 8 bytes encrypted. One block at least, also for an empty file.
+                                int nBlockSize = RSA.KeySize / 8 - (bEncrypt ? 11 : 0);
+                                int nOffset = 0;
+                                using (MemoryStream result = new MemoryStream())
+                                {
+                                    do
+                                    {
+                                        byte[] block = new byte[Math.Min(nBlockSize, bytes.Length - nOffset)];
+                                        Array.Copy(bytes, nOffset, block, 0, block.Length);
+                                        if (bEncrypt) { block = RSA.Encrypt(block, false); }
+                                        else { block = RSA.Decrypt(block, false); }
+                                        result.Write(block, 0, block.Length);
+                                        nOffset += nBlockSize;
+                                    } while (nOffset < bytes.Length);
+                                    bytes = result.ToArray();
+                                }
 
                                 //write
                                 WriteFile(sTargetFilePath, bytes);

@@ -68,6 +68,14 @@ namespace Shared.RSACrypto.Tests
             Assert.NotEqual(sourceBytes, File.ReadAllBytes(InFolder("encrypted.bin")));
             Assert.True(rsaCrypto.PrivateDecryptFile(InFolder("encrypted.bin"), InFolder("decrypted.txt"), ref sMessage, InFolder("private.xml")), sMessage);
             Assert.Equal(sourceBytes, File.ReadAllBytes(InFolder("decrypted.txt")));
+
+            // Larger than one block of a 2048-bit key (245 bytes), and not a whole number of blocks.
+            byte[] largeBytes = new byte[1000];
+            new Random(1).NextBytes(largeBytes);
+            File.WriteAllBytes(InFolder("large.bin"), largeBytes);
+            Assert.True(rsaCrypto.PublicEncryptFile(InFolder("large.bin"), InFolder("large.enc"), ref sMessage, InFolder("public.xml")), sMessage);
+            Assert.True(rsaCrypto.PrivateDecryptFile(InFolder("large.enc"), InFolder("large.out"), ref sMessage, InFolder("private.xml")), sMessage);
+            Assert.Equal(largeBytes, File.ReadAllBytes(InFolder("large.out")));
         }
 
         [Fact]
