@@ -162,14 +162,10 @@ namespace Shared.RSACrypto
 
         private string ReadXML(string sFilePath)
         {
-            string sXML = null;
-
             using (StreamReader reader = new StreamReader(sFilePath))
             {
-                sXML = reader.ReadToEnd();
+                return reader.ReadToEnd();
             }
-
-            return sXML;
         }
 
         private void WriteXML(string sFilePath, string sXML)
