@@ -69,7 +69,7 @@ namespace Shared.RSACrypto
             return bRetVal;
         }
 
-        /// <summary> RSA encrypt and decrypy. It's possible to set the key file with "sKeyFilePath" or the XMLPublicKey or XMLPrivateKey property.</summary>
+        /// <summary> RSA encrypt and decrypt. It's possible to set the key file with "sKeyFilePath" or the XMLPublicKey or XMLPrivateKey property.</summary>
         private bool RSAAlgorithm(bool bEncrypt, string sSourceFilePath, string sTargetFilePath, ref string sMessage, string sKeyFilePath = "", int nKeySize = 16384 /*Keysize should be between: 384 and 16384*/)
         {
             bool bRetVal = false;
